@@ -28,15 +28,19 @@ public static class TaskRunner
     /// <returns>true only when the action ran to its end in time</returns>
     public static async Task<bool> RunWithExpirationAsync(CancellationToken cancellationToken, TimeSpan expiration, Action<CancellationToken> action, Action? onFinished, Action<Exception>? onError, Action? onExpired)
     {
-        var source = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-        source.CancelAfter(expiration);
+        // The call returns once the action ends or this expires, so it may be disposed with the call.
+        using var expiry = new CancellationTokenSource(expiration);
+        var source = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, expiry.Token);
         var task = Task.Run(() => action(source.Token));
         // Disposed only when the action ends: a source disposed under a running action would
         // never tell it to stop.
         _ = task.ContinueWith(_ => source.Dispose(), TaskScheduler.Default);
         try
         {
-            if (await Task.WhenAny(task, Task.Delay(expiration)).ConfigureAwait(false) != task)
+            await Task.WhenAny(task, Task.Delay(Timeout.Infinite, expiry.Token)).ConfigureAwait(false);
+            // Checked rather than which task won, since an action that stops on the expired token
+            // can end before the delay does.
+            if (expiry.IsCancellationRequested)
             {
                 onExpired?.Invoke();
                 return false;
