@@ -141,7 +141,7 @@ public class NativeLock<T, TK>(RandomHelper random) : NativeLockByStruct<TK>, IL
             // With no handler the captured exception is rethrown to the caller, after the key has
             // been released.
             if (onError != null)
-                onError?.Invoke(exception);
+                onError.Invoke(exception);
             else
                 throw exception;
         }
