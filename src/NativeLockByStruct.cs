@@ -14,7 +14,7 @@ public abstract class NativeLockByStruct<TK>
     /// 
     /// </summary>
     /// <param name="lockValue"></param>
-    /// <returns>returns whether or not the lock has been successfully aquired</returns>
+    /// <returns>returns whether or not the lock has been successfully acquired</returns>
     public virtual bool GetLock(TK lockValue)
     {
         // The set itself is the monitor, so check and add happen as one step and two callers
